@@ -1,0 +1,51 @@
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace LicenseManager3.Logic.Infrastructure
+{
+    public class IniFile
+    {
+        string path;
+
+        [DllImport("kernel32", CharSet = CharSet.Unicode)]
+        private static extern long WritePrivateProfileString(string Section,
+        string Key, string Value, string FilePath);
+
+        [DllImport("kernel32", CharSet = CharSet.Unicode)]
+        private static extern int GetPrivateProfileString(string Section,
+           string Key, string Default, StringBuilder RetVal,
+           int Size, string FilePath);
+
+        public IniFile(string IniPath = null)
+        {
+            path = IniPath;
+        }
+
+        public string Read(string Key, string Section = null)
+        {
+            StringBuilder RetVal = new StringBuilder(255);
+            GetPrivateProfileString(Section, Key, "", RetVal, 255, path);
+            return RetVal.ToString();
+        }
+
+        public void Write(string Key, string Value, string Section = null)
+        {
+            WritePrivateProfileString(Section, Key, Value, path);
+        }
+
+        public void DeleteKey(string Key, string Section = null)
+        {
+            Write(Key, null, Section);
+        }
+
+        public void DeleteSection(string Section = null)
+        {
+            Write(null, null, Section);
+        }
+
+        public bool KeyExists(string Key, string Section = null)
+        {
+            return Read(Key, Section).Length > 0;
+        }
+    }
+}
