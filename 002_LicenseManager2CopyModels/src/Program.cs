@@ -12,7 +12,7 @@ namespace LicenseManager2.CopyModels
             {
                 var folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-                return folder + @"\Almagu\Voices";
+                return Path.Combine(folder, "Pelmenex", "Voices");
             }
         }
         static void Main(string[] args)

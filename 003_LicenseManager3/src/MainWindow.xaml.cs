@@ -19,7 +19,7 @@ namespace LicenseManager3
         {
             InitializeComponent();
 
-            Loaded += (_, _) => App.Navigator.Attach(MainFrame);
+            App.Navigator.Attach(MainFrame);
 
             MouseLeftButtonDown += (_, e) =>
             {

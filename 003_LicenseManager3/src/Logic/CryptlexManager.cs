@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Cryptlex;
 using LicenseManager3.Logic.Entities;
-using LicenseManager3.Logic.Exceptions;
 using LicenseManager3.Logic.Helpers;
 using LicenseManager3.Logic.Infrastructure;
 using LicenseManager3.Logic.Interfaces;

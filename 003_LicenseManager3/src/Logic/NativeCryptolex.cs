@@ -1,4 +1,4 @@
-using Cryptlex.LexActivator;
+using static Cryptlex.LexActivator;
 using System.Runtime.InteropServices;
 
 namespace LicenseManager3.Logic

@@ -183,7 +183,7 @@ namespace LicenseManager3.Logic
 			}
 		}
 
-		private async Task<AppVersion[]> GetServerVersions(string url)
+		internal async Task<AppVersion[]> GetServerVersions(string url)
 		{
 			try
 			{

@@ -61,10 +61,10 @@ namespace LicenseManager3.Services
             }
             else
             {
-                info.Status = await LicensingManager.Instance.IsPaid() ? SubscriptionStatus.Paid : SubscriptionStatus.Trial;
+                info.Status = await LicensingManager.Instance.IsPaid() ? SubscriptionStatus.Active : SubscriptionStatus.Trial;
             }
 
-            if (info.Status != SubscriptionStatus.Paid)
+            if (info.Status != SubscriptionStatus.Active)
             {
                 await FillRenewAction(info, LicensingManager.Instance.GetSavedLicenseKey());
             }
@@ -183,7 +183,7 @@ namespace LicenseManager3.Services
         /// <summary>
         /// Letölti és telepíti a hangot; a folyamat és az állapot változásairól a stateChanged hívás értesít.
         /// </summary>
-        public static async Task<bool> DownloadVoice(VoiceItem voice, Action stateChanged, CancellationToken ct)
+        public static async Task<bool> DownloadVoice(VoiceItem voice, Action stateChanged)
         {
             AttachDownloadHandlers();
 

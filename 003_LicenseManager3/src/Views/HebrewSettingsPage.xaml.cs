@@ -44,9 +44,7 @@ public partial class HebrewSettingsPage : Page, IClosable
         InitArState(ArManager.Instance.CurrentStatus);
         ArManager.Instance.Downloading += Instance_Downloading;
 
-        TopHeader.Localize(_localizer);
-        TopMenu.Localize(_localizer);
-        ActiveLicenseBadge.Localize(_localizer);
+        Localize(_localizer);
 
         await InitSuryaBlock();
     }

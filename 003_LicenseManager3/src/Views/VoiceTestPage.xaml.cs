@@ -35,9 +35,7 @@ namespace LicenseManager3.Views
 
             await RefreshVoices();
 
-            TopHeader.Localize(_localizer);
-            TopMenu.Localize(_localizer);
-            ActiveLicenseBadge.Localize(_localizer);
+            Localize(_localizer);
 
             if (VoiceDownloadManager.Instance.NewVoiceDownloaded)
             {

@@ -63,7 +63,7 @@ namespace LicenseManager3.Views
             var downloadingEmbedded = false;
             foreach (var voice in _voices)
             {
-                downloadingEmbedded |= AppService.ReattachDownload(voice, onDataChanged: () =>
+                downloadingEmbedded |= AppService.ReattachDownload(voice, stateChanged: () =>
                 {
                     _downloadRefreshPending = true;
                     if (voice.State == VoiceState.Installed)
@@ -351,14 +351,14 @@ namespace LicenseManager3.Views
             voice.NotifyDownloadStateChanged();
             await Dispatcher.Yield(DispatcherPriority.Background);
 
-            var success = await AppService.DownloadVoice(voice, onDataChanged: () => { _downloadRefreshPending = true; });
+            var success = await AppService.DownloadVoice(voice, stateChanged: () => { _downloadRefreshPending = true; });
             if (success)
             {
                 ShowRestartBadge();
             }
-            else if (voice.State != VoiceState.None) // unless the user deleted the voice while downloading
+            else if (voice.State != VoiceState.Available) // unless the user uninstalled the voice meanwhile or the failure is already marked
             {
-                voice.MarkDownloadFailed(uiThread: false);
+                voice.MarkDownloadFailed();
             }
 
             voice.NotifyDownloadStateChanged();

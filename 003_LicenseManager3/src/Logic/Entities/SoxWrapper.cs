@@ -87,7 +87,7 @@ namespace LicenseManager3.Logic.Entities
             {
                 File.WriteAllBytes(tmpFileIn, data);
                 List<string> args = new List<string>() { "-m", tmpFileIn, musicFile, tmpFileOut, "trim", "0", duration.ToString() };
-                var output = ConsoleHelper.CallSimpleCmd(SoxPath, args.ToArray());
+                ConsoleHelper.CallSimpleCmd(SoxPath, args.ToArray());
                 if (File.Exists(tmpFileOut))
                 {
                     res = File.ReadAllBytes(tmpFileOut);

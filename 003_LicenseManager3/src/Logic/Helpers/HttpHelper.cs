@@ -113,7 +113,7 @@ namespace LicenseManager3.Logic.Helpers
             response.EnsureSuccessStatusCode();
         }
 
-        public static async Task UploadValuesSecured(string url, string bearerToken, IEnumerable<KeyValuePair<string, string>> values)
+        public static async Task<string> UploadValuesSecured(string url, string bearerToken, IEnumerable<KeyValuePair<string, string>> values)
         {
             using HttpRequestMessage request = new(HttpMethod.Post, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
@@ -121,6 +121,22 @@ namespace LicenseManager3.Logic.Helpers
 
             using var response = await _http.SendAsync(request);
             response.EnsureSuccessStatusCode();
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>
+        /// GETs and deserializes a JSON answer; a connection problem comes back as ApiConnectionException.
+        /// </summary>
+        public static async Task<T> GetJsonSecured<T>(string url, string bearerToken) where T : class
+        {
+            try
+            {
+                return SerializationHelper.DeserializeJson<T>(await GetStringSecured(url, bearerToken));
+            }
+            catch (Exception ex) when (ExceptionHelper.IsConnectionProblem(ex))
+            {
+                throw new LicenseManager3.Logic.Entities.ApiConnectionException("Can’t connect to our servers", ex);
+            }
         }
 
         public static async Task DownloadFile(string url, string destPath, CancellationToken ct = default)
