@@ -12,6 +12,7 @@ public class LicenceApiTests : IDisposable
 {
     private const string KEY = "ABCD-EFGH-IJKL-MNOP";
     private readonly FakeServer _server;
+    private readonly string _root;
 
     public LicenceApiTests()
     {
@@ -24,7 +25,7 @@ public class LicenceApiTests : IDisposable
             "/ReaderApi/UserType" => Reply.Text(request.Key == KEY ? "Premium" : "DomainAccess"),
             _ => Reply.Empty(404)
         });
-        Wiring.Setup(_server.Url);
+        _root = Wiring.Setup(_server.Url);
     }
 
     [Fact]
@@ -96,7 +97,7 @@ public class LicenceApiTests : IDisposable
     [Fact]
     public async Task Offline_mode_makes_no_web_calls()
     {
-        Wiring.Setup(_server.Url, offline: true);
+        LicensingManager.Instance.OfflineActivationAllowed = true;
 
         Assert.False(await IxnotraManager.Instance.IsServerReachable());
         Assert.Empty(await IxnotraManager.Instance.GetVoices(KEY));
@@ -110,5 +111,6 @@ public class LicenceApiTests : IDisposable
     {
         _server.Dispose();
         LicensingManager.Instance.OfflineActivationAllowed = false;
+        Directory.Delete(_root, true);
     }
 }

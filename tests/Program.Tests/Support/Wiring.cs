@@ -16,15 +16,18 @@ public static class Wiring
     [ModuleInitializer]
     internal static void UseTemporaryDataHome()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("datahome").FullName);
+        string dataHome = Path.Combine(Path.GetTempPath(), "program-tests-datahome");
+        if (Directory.Exists(dataHome))
+            Directory.Delete(dataHome, true);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(dataHome).FullName);
     }
 
     /// <returns>a new folder that stands for the program's data root</returns>
-    public static string Setup(string serverUrl, bool offline = false)
+    public static string Setup(string serverUrl)
     {
         string root = Directory.CreateTempSubdirectory("pelmenex").FullName;
         var licensing = LicensingManager.Instance;
-        licensing.OfflineActivationAllowed = offline;
+        licensing.OfflineActivationAllowed = false;
 
         licensing.Cryptlex = CryptlexManager.Instance;
         licensing.Log = LogManager.Instance;

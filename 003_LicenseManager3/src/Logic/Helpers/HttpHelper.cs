@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using LicenseManager3.Logic.Entities;
 
 #pragma warning disable SYSLIB0014
 
@@ -135,7 +136,7 @@ namespace LicenseManager3.Logic.Helpers
             }
             catch (Exception ex) when (ExceptionHelper.IsConnectionProblem(ex))
             {
-                throw new LicenseManager3.Logic.Entities.ApiConnectionException("Can’t connect to our servers", ex);
+                throw new ApiConnectionException("Can’t connect to our servers", ex);
             }
         }
 
