@@ -62,7 +62,7 @@ namespace LicenseManager3.Logic
         public string GetLocalVersion()
         {
             string versionFile = Path.Combine(InstallationFolder, VERSION_FILE);
-            return IsInstalled && File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : string.Empty;
+            return File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : string.Empty;
         }
 
         protected override void OnUnpacked()
