@@ -241,6 +241,8 @@ public partial class App : Application {
         var formerDevelopmentVersionData = Path.Combine(roamingParent, "Local", "LordaZo2");
         SafeDeleteFolder(formerDevelopmentVersionData);
 
+        SafeDeleteFolder(ConsoleHelper.CommonRootFolder);
+
         var programData = LicensingManager.Instance.PelmenexProgramDataRoot;
         SafeDeleteFolder(programData);
 

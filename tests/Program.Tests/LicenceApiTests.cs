@@ -18,8 +18,9 @@ public class LicenceApiTests : IDisposable
     {
         _server = new FakeServer(request => request.Path switch
         {
-            "/LicenseManagerApi/EncryptedKeyData" or "/LicenseManagerApi/EncryptedAppKeyData" =>
-                Reply.Json(new { encryptedContent = Convert.ToBase64String(new byte[] { 1, 2, 3 }) }),
+            "/LicenseManagerApi/EncryptedKeyData" or "/LicenseManagerApi/EncryptedAppKeyData" => request.Key == KEY
+                ? Reply.Json(new { encryptedContent = Convert.ToBase64String(new byte[] { 1, 2, 3 }) })
+                : Reply.Empty(404),
             "/LicenseManagerApi/Message" => request.Key == KEY ? Reply.Text("") : Reply.Empty(500),
             "/LicenseManagerApi/KeyByEmail" => HttpUtility.ParseQueryString(request.Body)["password"] == "secret" ? Reply.Text(KEY) : Reply.Empty(401),
             "/ReaderApi/UserType" => Reply.Text(request.Key == KEY ? "Premium" : "DomainAccess"),
@@ -40,6 +41,15 @@ public class LicenceApiTests : IDisposable
         var report = Assert.Single(_server.Requests, it => it.Path == "/LicenseManagerApi/Message");
         Assert.Equal(KEY, report.Key);
         Assert.Contains(error, report.Body);
+    }
+
+    [Fact]
+    public async Task A_key_the_licence_api_does_not_know_still_reaches_the_licence_stand_in()
+    {
+        string error = await LicensingManager.Instance.Activate("READER-KEY");
+
+        Assert.Contains("licence server cannot be reached", error);
+        Assert.Contains(_server.Requests, it => it.Path == "/LicenseManagerApi/EncryptedKeyData" && it.Key == "READER-KEY");
     }
 
     [Fact]

@@ -119,12 +119,37 @@ public class ReaderTests : IDisposable
 
         Assert.Equal(ArStatus.Installed, SuryaOcrManager.Instance.CurrentStatus);
         Assert.True(File.Exists(Path.Combine(SuryaOcrManager.Instance.WinArFolder, "SuryaOcr", "LordaZo.exe")));
+        ArManager.Instance.RefreshStatus();
+        Assert.Equal(ArStatus.Missing, ArManager.Instance.CurrentStatus);
 
         SuryaOcrManager.Instance.DistribUrl = _server.Url + "/Updates/missing.zip";
         SuryaOcrManager.Instance.StartInstallation();
         await WaitForOcr();
 
         Assert.Equal(ArStatus.Failed, SuryaOcrManager.Instance.CurrentStatus);
+    }
+
+    [Fact]
+    public async Task Offline_install_gives_back_the_unchanged_status_and_asks_nothing()
+    {
+        LicensingManager.Instance.OfflineActivationAllowed = true;
+        var events = new List<ArDownloadingArgs>();
+        SuryaOcrManager.Instance.Init();
+        SuryaOcrManager.Instance.Downloading += Record;
+        try
+        {
+            SuryaOcrManager.Instance.StartInstallation();
+            await WaitForOcr();
+        }
+        finally
+        {
+            SuryaOcrManager.Instance.Downloading -= Record;
+        }
+
+        Assert.Equal(ArStatus.Missing, Assert.Single(events).CurrentStatus);
+        Assert.Empty(_server.Requests);
+
+        void Record(object? sender, ArDownloadingArgs e) => events.Add(e);
     }
 
     private static async Task WaitForOcr()
@@ -136,6 +161,7 @@ public class ReaderTests : IDisposable
     public void Dispose()
     {
         _server.Dispose();
+        LicensingManager.Instance.OfflineActivationAllowed = false;
         Directory.Delete(_root, true);
     }
 }

@@ -35,6 +35,8 @@ namespace LicenseManager3.Logic
 
         protected override string AppFolder => InstallationFolder;
 
+        protected override bool IsInstalled => File.Exists(Path.Combine(InstallationFolder, VERSION_FILE));
+
         public void Init()
         {
             RefreshStatus();

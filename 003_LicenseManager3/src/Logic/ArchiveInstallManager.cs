@@ -31,7 +31,7 @@ namespace LicenseManager3.Logic
         /// </summary>
         protected abstract string AppFolder { get; }
 
-        protected bool IsInstalled => Directory.Exists(AppFolder) && Directory.EnumerateFileSystemEntries(AppFolder).Any();
+        protected virtual bool IsInstalled => Directory.Exists(AppFolder) && Directory.EnumerateFileSystemEntries(AppFolder).Any();
 
         public abstract Task InstallFromWeb();
 
@@ -86,6 +86,7 @@ namespace LicenseManager3.Logic
             if (OfflineMode.OfflineActivationAllowed)
             {
                 Log.LogInfo($"{GetType().Name} -> download skipped in offline mode", null);
+                SetStatus(CurrentStatus);
                 return;
             }
 

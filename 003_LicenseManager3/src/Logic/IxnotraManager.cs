@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using LicenseManager3.Logic.Entities;
@@ -79,8 +80,16 @@ namespace LicenseManager3.Logic
             if (IsOffline)
                 return null;
 
-            var response = await HttpHelper.GetJsonSecured<EncryptedKeyDataResponse>(KeyUrl(action, cryptlexKey), API_TOKEN);
-            return Convert.FromBase64String(response.EncryptedContent);
+            try
+            {
+                var response = await HttpHelper.GetJsonSecured<EncryptedKeyDataResponse>(KeyUrl(action, cryptlexKey), API_TOKEN);
+                return Convert.FromBase64String(response.EncryptedContent);
+            }
+            catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
+            {
+                Log.LogInfo($"{action} - the licence API does not know the key", ex.Message);
+                return null;
+            }
         }
 
         /// <returns>null when the server does not know the key</returns>

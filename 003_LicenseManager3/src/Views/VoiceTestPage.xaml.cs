@@ -37,6 +37,13 @@ namespace LicenseManager3.Views
 
             Localize(_localizer);
 
+            string? savedText = PlayerManager.Instance.GetSavedText();
+            if (!string.IsNullOrEmpty(savedText))
+            {
+                new TextRange(txtMainText.Document.ContentStart, txtMainText.Document.ContentEnd).Text = savedText.TrimEnd();
+                lblPlaceholder.Visibility = Visibility.Collapsed;
+            }
+
             if (VoiceDownloadManager.Instance.NewVoiceDownloaded)
             {
                 RestartNotice.Visibility = Visibility.Visible;

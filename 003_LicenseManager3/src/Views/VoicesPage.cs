@@ -157,6 +157,7 @@ namespace LicenseManager3.Views
             lblRestartYouAac.Text = _localizer["Voices:RestartYouAac"];
             lblFirst.Text = _localizer["Voices:First"];
             lblVoicesTitle.Text = _localizer["Voices:Title"];
+            lblUninstallMode.Text = _localizer["Voices:UninstallVoice"];
             lblOfflineNotice.Text = _localizer["Voices:OfflineNotice"];
             BtnRetry.Content = _localizer["Voices:Retry"];
             DeactivateFooter.Visibility = (_localizer.CurrentLanguage == "he") ? Visibility.Collapsed : Visibility.Visible;
@@ -526,6 +527,11 @@ namespace LicenseManager3.Views
             foreach (var v in _voices)
                 v.UninstallAllowed = _uninstallMode;
             RefreshVoiceLists();
+        }
+
+        private void UninstallMode_Click(object sender, RoutedEventArgs e)
+        {
+            ToggleUninstallMode();
         }
 
         #endregion
