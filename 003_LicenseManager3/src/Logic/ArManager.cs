@@ -35,7 +35,9 @@ namespace LicenseManager3.Logic
 
         protected override string AppFolder => InstallationFolder;
 
-        protected override bool IsInstalled => File.Exists(Path.Combine(InstallationFolder, VERSION_FILE));
+        private string VersionFile => Path.Combine(InstallationFolder, VERSION_FILE);
+
+        protected override bool IsInstalled => File.Exists(VersionFile);
 
         public void Init()
         {
@@ -63,8 +65,7 @@ namespace LicenseManager3.Logic
         /// <returns>the installed reader's version; empty when it is not installed</returns>
         public string GetLocalVersion()
         {
-            string versionFile = Path.Combine(InstallationFolder, VERSION_FILE);
-            return File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : string.Empty;
+            return IsInstalled ? File.ReadAllText(VersionFile).Trim() : string.Empty;
         }
 
         protected override void OnUnpacked()
