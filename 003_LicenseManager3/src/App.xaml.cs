@@ -197,7 +197,9 @@ public partial class App : Application {
         }
         catch (Exception e) {
             LogManager.Instance.LogError("Unable to test newtonsoft.json. Restarting", e);
-            Process.Start(Application.ResourceAssembly.Location, "/restart");
+            //restart once: a restarted instance that fails again just closes
+            if (!HasKey(Environment.GetCommandLineArgs(), "/restart"))
+                Process.Start(Environment.ProcessPath, "/restart");
             Current.Shutdown();
             return false;
         }

@@ -1,8 +1,10 @@
 using System.Text;
 using LicenseManager3.Logic;
+using LicenseManager3.Logic.Entities;
 using LicenseManager3.Logic.Entities.Updater;
 using LicenseManager3.Logic.Helpers;
 using LicenseManager3.Logic.Infrastructure;
+using LicenseManager3.Logic.Interfaces;
 using Newtonsoft.Json;
 using Program.Tests.Support;
 using Xunit;
@@ -59,6 +61,68 @@ public class UpdateCheckTests : IDisposable
     {
         _server.Dispose();
         Directory.Delete(_root, true);
+    }
+}
+
+public class VoiceQueueTests
+{
+    private sealed class GatedDownload : IVoiceDownloadMethod
+    {
+        public readonly SemaphoreSlim Started = new(0);
+        public readonly SemaphoreSlim Finish = new(0);
+        public readonly List<string> Voices = new();
+
+        public async Task<bool> PerformDownloadVoice(Voice voice)
+        {
+            Voices.Add(voice.Id);
+            Started.Release();
+            await Finish.WaitAsync();
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Tells when the queue has seen an abort.
+    /// </summary>
+    private sealed class AbortSignal : ILogging
+    {
+        public readonly SemaphoreSlim Aborted = new(0);
+
+        public void LogInfo(string message, string details = null)
+        {
+            if (message == "Downloading aborted")
+                Aborted.Release();
+        }
+
+        public void LogDebug(string message, string details = null) { }
+        public void LogError(string message, string details) { }
+        public void LogFatalError(string message, string details) { }
+        public void LogError(string message, Exception ex) { }
+        public void LogFatalError(string message, Exception ex) { }
+    }
+
+    [Fact]
+    public async Task A_running_download_counts_and_voices_started_after_an_abort_are_downloaded()
+    {
+        var method = new GatedDownload();
+        var signal = new AbortSignal();
+        var queue = VoiceDownloadManager.Instance;
+        queue.Log = signal;
+        queue.DownloadMethod = method;
+
+        queue.StartDownload(new Voice { Id = "first", Name = "First" });
+        Assert.True(await method.Started.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.True(queue.IsDownloading);
+        method.Finish.Release();
+
+        queue.AbortDownloading();
+        Assert.True(await signal.Aborted.WaitAsync(TimeSpan.FromSeconds(5)));
+        method.Finish.Release();
+        queue.StartDownload(new Voice { Id = "second", Name = "Second" });
+
+        Assert.True(await method.Started.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(new[] { "first", "second" }, method.Voices);
+        await LicensingManager.Instance.WaitSampleDownloading();
     }
 }
 

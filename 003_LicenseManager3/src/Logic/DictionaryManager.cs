@@ -62,7 +62,10 @@ namespace LicenseManager3.Logic
                     result.Add(new DictionaryItem(line));
                 }
 
-                _cachedDictionary.AddOrUpdate(cryptlexKey, result.ToArray(), (key, ex) => result.ToArray());
+                if (!String.IsNullOrWhiteSpace(cryptlexKey))
+                {
+                    _cachedDictionary.AddOrUpdate(cryptlexKey, result.ToArray(), (key, ex) => result.ToArray());
+                }
             }
             return result.ToArray();
         }
@@ -75,7 +78,10 @@ namespace LicenseManager3.Logic
             {
                 await Ixnotra.SaveDictionary(cryptlexKey, data);
             }
-            _cachedDictionary.AddOrUpdate(cryptlexKey, data, (key, ex)=>data);
+            if (!String.IsNullOrWhiteSpace(cryptlexKey))
+            {
+                _cachedDictionary.AddOrUpdate(cryptlexKey, data, (key, ex)=>data);
+            }
             await SaveCombinedDictionary();
         }
 

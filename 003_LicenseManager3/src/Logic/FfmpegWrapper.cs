@@ -22,12 +22,12 @@ namespace LicenseManager3.Logic
                     if (sampling == null)
                     {
                         arguments = new string[]
-                            {"-i", source, "-acodec", "libmp3lame", "-q:a 0", target};
+                            {"-i", source, "-acodec", "libmp3lame", "-q:a", "0", target};
                     }
                     else
                     {
                         arguments = new string[]
-                            {"-i", source, "-ar", sampling.Value.ToString(), "-ac", "1", "-acodec", "libmp3lame", "-q:a 0", target};
+                            {"-i", source, "-ar", sampling.Value.ToString(), "-ac", "1", "-acodec", "libmp3lame", "-q:a", "0", target};
                     }
                 }
                 else if (targetEncoding == EncodingType.Wav)
@@ -43,7 +43,7 @@ namespace LicenseManager3.Logic
                 }
                 else if (sampling != null)
                 {
-                    arguments = new[] { "-ar", sampling.ToString(), "-ac", "1" };
+                    arguments = new[] { "-i", source, "-ar", sampling.ToString(), "-ac", "1", target };
                 }
                 if (arguments != null)
                 {

@@ -51,7 +51,7 @@ namespace LicenseManager3.Logic
         private DateTime _emptyVoicesFetchedAt = DateTime.MinValue;
         private SemaphoreSlim _serverVoiceSync = new SemaphoreSlim(1, 1);
         private SemaphoreSlim _currentVoicesFileSync = new SemaphoreSlim(1, 1);
-        private Task _sampleDownloading;
+        private Task _sampleDownloading = Task.CompletedTask;
         private CancellationTokenSource _cancellation = new CancellationTokenSource();
         private bool _isDownloadCancelled;
         private readonly object _cancellationSync = new object();
@@ -312,7 +312,16 @@ namespace LicenseManager3.Logic
 
             Voice[] allVoices = await GetVoices(false);
             allVoices = await FilterByServerVoices(allVoices);
-            List<Voice> newVoices = await MergeVoiceToLocalStorage(allVoices);
+            List<Voice> newVoices;
+            await _currentVoicesFileSync.WaitAsync();
+            try
+            {
+                newVoices = await MergeVoiceToLocalStorage(allVoices);
+            }
+            finally
+            {
+                _currentVoicesFileSync.Release();
+            }
 
             if (newVoices.Count == 0)
             {
@@ -525,7 +534,7 @@ namespace LicenseManager3.Logic
 
             var serverVoiceIdx = serverVoices == null
                 ? new Dictionary<string, Voice>()
-                : serverVoices.ToDictionary(it => it.Id);
+                : serverVoices.DistinctBy(it => it.Id).ToDictionary(it => it.Id);
 
             foreach (Voice voice in currentVoices)
             {
@@ -655,7 +664,10 @@ namespace LicenseManager3.Logic
         {
             _isDownloadCancelled = true;
             DownloadQueue.AbortDownloading();
-            _cancellation.Cancel();
+            lock (_cancellationSync)
+            {
+                _cancellation.Cancel();
+            }
         }
 
         private async Task DownloadSamples(Voice[] voices)
@@ -1505,7 +1517,8 @@ namespace LicenseManager3.Logic
             var serverVoices = await GetExistingVoices();
 
             var allVoices = serverVoices.ToList();
-            var acapelaVoices = new System.Speech.Synthesis.SpeechSynthesizer().GetInstalledVoices()
+            using var synth = new System.Speech.Synthesis.SpeechSynthesizer();
+            var acapelaVoices = synth.GetInstalledVoices()
                                                                                .Where(it => it.Enabled)
                                                                                .Select(it => new Voice(it))
                                                                                .Where(it => !String.IsNullOrEmpty(it.LanguageCode))// System voices

@@ -240,6 +240,7 @@ namespace LicenseManager3.Logic
         public void StartMp3Creation(PlayRequest request)
         {
             var sessionId = Interlocked.Increment(ref _playSessionId);
+            _currentPlayingSentence = null;
             _mp3ModeStarted = true;
             _mp3Parts.Clear();
             _sentences = SplitSentences(request);
@@ -256,6 +257,7 @@ namespace LicenseManager3.Logic
         public void StartPlay(PlayRequest request)
         {
             var sessionId = Interlocked.Increment(ref _playSessionId);
+            _currentPlayingSentence = null;
             _mp3ModeStarted = false;
             _sentences = SplitSentences(request);
 
@@ -403,6 +405,14 @@ namespace LicenseManager3.Logic
             catch (Exception e)
             {
                 Log!.LogError("PlayNextSentence error", e);
+
+                if (!IsStaleSession(session))
+                {
+                    if (play)
+                        OnPlayStopped();
+                    else
+                        OnMp3Completed(null);
+                }
             }
         }
         
@@ -475,24 +485,32 @@ namespace LicenseManager3.Logic
 
         private void _synth_SpeakCompleted(object? sender, SpeakCompletedEventArgs e)
         {
-            if (e.Cancelled || e.Error != null)
+            if (e.Cancelled)
             {
                 return;
             }
 
-            if (_loadingSentence == null || IsStaleSession(_loadingSessionId))
+            var loadingSentence = _loadingSentence;
+            var loadingSessionId = _loadingSessionId;
+            if (loadingSentence == null || IsStaleSession(loadingSessionId))
             {
                 return;
             }
+
+            // a failed sentence is handed on all the same, so that its session doesn't wait for it
+            if (e.Error != null)
+            {
+                Log!.LogError("Synth error", e.Error);
+            }
             
-            if (_loadingSentence.OrderNumber == 0 && !_mp3ModeStarted)
+            if (loadingSentence.OrderNumber == 0 && !_mp3ModeStarted)
             {
                 OnPlayStarted();
             }
 
-            _loadingSentence.Audio.Position = 0;
-            _loadingSentence.ReadyWaiter.Set();
-            LoadNextSentence(_loadingSessionId);
+            loadingSentence.Audio.Position = 0;
+            loadingSentence.ReadyWaiter.Set();
+            LoadNextSentence(loadingSessionId);
         }
 
         private PlaySentence[] SplitSentences(PlayRequest request)

@@ -18,6 +18,7 @@ namespace LicenseManager3.Logic
         SpeechSynthesizer _sampleSynth = new SpeechSynthesizer();
         WaveOutEvent _player;
         MemoryStream _currentSampleWav;
+        IWaveProvider _playerAudio;
 
         public ILogging? Log { get; set; }
 
@@ -32,7 +33,14 @@ namespace LicenseManager3.Logic
         {
             _currentSampleWav = new MemoryStream();
             var lang = LanguageHelper.ParseLanguage(text);
-            _sampleSynth.SelectVoice(this.GetLanguageVoices(lang).First().Name);
+            var voice = this.GetLanguageVoices(lang).FirstOrDefault();
+            if (voice == null)
+            {
+                Log?.LogInfo("No voice to play the sample text", lang);
+                OnPlaybackStopped();
+                return;
+            }
+            _sampleSynth.SelectVoice(voice.Name);
             _sampleSynth.SetOutputToWaveStream(_currentSampleWav);
             _sampleSynth.SpeakAsync(text);
         }
@@ -78,6 +86,8 @@ namespace LicenseManager3.Logic
                 _player.Stop();
                 _player.Dispose();
             }
+            (_playerAudio as IDisposable)?.Dispose();
+            _playerAudio = audio;
 
             _player = new WaveOutEvent();
             _player.PlaybackStopped += _player_PlaybackStopped;
@@ -94,6 +104,8 @@ namespace LicenseManager3.Logic
                 _player.Stop();
                 _player.Dispose();
             }
+            (_playerAudio as IDisposable)?.Dispose();
+            _playerAudio = null;
         }
 
         private void _player_PlaybackStopped(object? sender, StoppedEventArgs e)

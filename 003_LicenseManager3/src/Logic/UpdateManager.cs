@@ -250,7 +250,17 @@ namespace LicenseManager3.Logic
 			CleanupTmpFiles();
 
 			bool success = true;
-			var updaters = CreateUpdaters(selectedApps);
+			IAppUpdater[] updaters;
+			try
+			{
+				updaters = CreateUpdaters(selectedApps);
+			}
+			catch(NotSupportedException ex)
+			{
+				Log.LogError("PerformUpdate unsupported app", ex);
+				OnUpdateFailed(selectedApps.First(it => it.Code == ex.Message), ex.Message);
+				return;
+			}
 			foreach(var updater in updaters.OrderBy(it => it.UpdatePriority))
 			{
 				try

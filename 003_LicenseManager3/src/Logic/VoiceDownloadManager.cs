@@ -43,7 +43,7 @@ namespace LicenseManager3.Logic
 
 		public bool IsDownloading
 		{
-			get  { return _downloadQueue != null && _downloadQueue.Count > 0; }
+			get  { return _isVoiceDownloading || (_downloadQueue != null && _downloadQueue.Count > 0); }
 		}
 
 		#region static instance
@@ -82,6 +82,7 @@ namespace LicenseManager3.Logic
 		}
 
 		private bool _abortDownloading;
+		private volatile bool _isVoiceDownloading;
 		private VoiceDownloadManager()
 		{
 		}
@@ -99,7 +100,8 @@ namespace LicenseManager3.Logic
 				if(_abortDownloading)
 				{
 					Log.LogInfo("Downloading aborted", null);
-					break;
+					// the worker goes on waiting for the voices started after the abort
+					_abortDownloading = false;
 				}
 
 				try
@@ -109,6 +111,7 @@ namespace LicenseManager3.Logic
 					Voice voice = null;
 					while(_downloadQueue.Count > 0)
 					{
+						_isVoiceDownloading = true;
 						voice = (Voice)_downloadQueue.Dequeue();
 						await DownloadMethod.PerformDownloadVoice(voice);
 					}
@@ -116,6 +119,10 @@ namespace LicenseManager3.Logic
 				catch(Exception ex)
 				{
 					Console.WriteLine("Critical logging problem. " + ex.Message + " " + ex.StackTrace);
+				}
+				finally
+				{
+					_isVoiceDownloading = false;
 				}
 			}
 

@@ -223,8 +223,10 @@ public partial class HebrewSettingsPage : Page, IClosable
                 SuryaStatusSuccess.Visibility = Visibility.Visible;
                 lblSuryaStatusSuccess.Text = "מותקן";
                 break;
-            case ArStatus.Missing:
             case ArStatus.NewVersionAvailable:
+                ShowActionLabel(lblSuryaStatusFailed, "מותקן, קיים עדכון – לחצו לעדכון", (Brush)FindResource("LightBlueBrush"));
+                break;
+            case ArStatus.Missing:
                 ShowActionLabel(lblSuryaStatusFailed, "לא מותקן – לחצו להתקנה", (Brush)FindResource("LightBlueBrush"));
                 break;
             case ArStatus.Failed:

@@ -22,8 +22,17 @@ namespace LicenseManager3.Views
         {
             InitializeComponent();
             Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
 
             _localizer = localizer;
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            PlayerManager.Instance.PlayStarted -= Instance_PlayStarted;
+            PlayerManager.Instance.PlayStopped -= Instance_PlayStopped;
+
+            VoiceDownloadManager.Instance.VoiceDownloadProgress -= Instance_VoiceDownloadProgress;
         }
 
         private async void OnLoaded(object sender, RoutedEventArgs e)

@@ -370,7 +370,11 @@ namespace LicenseManager3.Views
         /// </summary>
         private void StartDownloadRefreshTimer()
         {
-            if (_downloadRefreshTimer != null) return;
+            if (_downloadRefreshTimer != null)
+            {
+                _downloadRefreshTimer.Start(); // restarted when the page is loaded again
+                return;
+            }
             _downloadRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
             _downloadRefreshTimer.Tick += (s, e) =>
             {

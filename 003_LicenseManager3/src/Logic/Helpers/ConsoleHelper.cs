@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace LicenseManager3.Logic.Helpers
 {
@@ -66,7 +67,8 @@ namespace LicenseManager3.Logic.Helpers
 
         public static string CallCmd(string command, params string[] args)
         {
-            var parms = string.Join(" ", args);
+            //encapsulate spaces, unless already encapsulated
+            var parms = string.Join(" ", args.Select(it => !it.Contains(" ") || it.StartsWith("\"") ? it : "\"" + it + "\""));
 
 
             var startInfo = new ProcessStartInfo(command, parms)
@@ -78,14 +80,25 @@ namespace LicenseManager3.Logic.Helpers
                 UseShellExecute = false
             };
 
-            var process = Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
+            //both streams are read while waiting, so a full pipe can't block the process
+            var errorReading = process.StandardError.ReadToEndAsync();
+            var outputReading = process.StandardOutput.ReadToEndAsync();
             //waiting forever is risky because the script may deadlock
             if (process.WaitForExit(60000))
             {
-                var error = process.StandardError.ReadToEnd();
-                var output = process.StandardOutput.ReadToEnd();
+                var error = errorReading.Result;
+                var output = outputReading.Result;
                 var result = $"[{EXIT_CODE_MSG}: {process.ExitCode}]{output}{error}";
                 return result;
+            }
+
+            try
+            {
+                process.Kill();
+            }
+            catch (Exception)
+            {
             }
 
             return "[ExitCode: -1] Timeout!";
@@ -145,7 +158,8 @@ namespace LicenseManager3.Logic.Helpers
                 UseShellExecute = false,
             };
 
-            Process.Start(startInfo).WaitForExit(60000 * 60);
+            using var process = Process.Start(startInfo);
+            process.WaitForExit(60000 * 60);
         }
     }
 }

@@ -53,7 +53,11 @@ namespace LicenseManager3.Logic.Helpers
             var result = ex.Message;
             if (ex is WebException wex && wex.Response != null)
             {
-                result = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                using (var response = wex.Response)
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    result = reader.ReadToEnd();
+                }
             }
 
             return result;

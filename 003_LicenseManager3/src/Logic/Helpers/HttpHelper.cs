@@ -39,7 +39,7 @@ namespace LicenseManager3.Logic.Helpers
             var query = ParseQueryString(uriBuilder.Query);
 
             // Встановити або оновити параметр
-            query[paramName] = paramValue;
+            query[paramName] = Uri.EscapeDataString(paramValue);
 
             // Перезаписати Query
             uriBuilder.Query = BuildQueryString(query);
@@ -62,7 +62,7 @@ namespace LicenseManager3.Logic.Helpers
 
             foreach (var pair in query.Split('&'))
             {
-                var keyValue = pair.Split('=');
+                var keyValue = pair.Split('=', 2);
                 if (keyValue.Length == 2)
                 {
                     collection.Add(keyValue[0], keyValue[1]);

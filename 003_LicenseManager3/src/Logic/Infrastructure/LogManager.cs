@@ -34,6 +34,7 @@ namespace LicenseManager3.Logic.Infrastructure
         private StreamWriter _logStream;
         private object _logStreamSync = new object();
         private bool _abortLogging;
+        private Task _loggingTask;
 
         public LogLevel LogLevel { get; set; } = LogLevel.Debug;
         public bool IsEnabled { get; set; } = true;
@@ -50,6 +51,12 @@ namespace LicenseManager3.Logic.Infrastructure
 
         internal async Task<string> GetLastRecords(int recordCount)
         {
+            //nothing is logged yet
+            if (_logRootPath == null)
+            {
+                return string.Empty;
+            }
+
             //while getting log files we have to abort logging
             AbortLogging();
             var result = string.Empty;
@@ -82,7 +89,13 @@ namespace LicenseManager3.Logic.Infrastructure
 
         private void ResumeLogging()
         {
+            //the aborted logging thread ends, and a new one takes over
+            _loggingTask?.Wait();
             _abortLogging = false;
+            if (_loggingTask != null)
+            {
+                _loggingTask = Task.Run(() => InfiniteLogging());
+            }
         }
 
         private void InfiniteLogging()
@@ -98,6 +111,7 @@ namespace LicenseManager3.Logic.Infrastructure
                         _logStream.Close();
                         _logStream.Dispose();
                         _logStream = null;
+                        _currentLogFile = string.Empty;
                     }
                     return;
                 }
@@ -225,7 +239,7 @@ namespace LicenseManager3.Logic.Infrastructure
 
                             //fire async task that will log items on separate thread
                             //make it fully async with Task.Run() so we won't wait for the task to begin
-                            Task.Run(() => InfiniteLogging());
+                            _loggingTask = Task.Run(() => InfiniteLogging());
                         }
                     }
                 }

@@ -11,9 +11,13 @@ public class Arabic : LanguageBase
         get { return "ar"; }
     }
 
+    /// <summary>
+    /// The rows above 0xFFFF stand as their UTF-16 surrogate units, as a character class matches
+    /// single units.
+    /// </summary>
     public override string FiltrationRegex
     {
-        get { return "\u0600-ۿݐ-ݿࢠ-ࣿﭐ-﷿ﹰ-\uFEFFღ0-ყFệ0-ịFỐ0-ỔFỠ0-ữF"; }
+        get { return "\u0600-ۿݐ-ݿࢠ-ࣿﭐ-﷿ﹰ-\uFEFF\uD803\uDE60-\uDE7F\uD83B\uDC70-\uDCBF\uDD00-\uDD4F\uDE00-\uDEFF"; }
     }
 
     /// <summary>
