@@ -77,9 +77,6 @@ namespace LicenseManager3.Logic
             if (!String.IsNullOrWhiteSpace(cryptlexKey))
             {
                 await Ixnotra.SaveDictionary(cryptlexKey, data);
-            }
-            if (!String.IsNullOrWhiteSpace(cryptlexKey))
-            {
                 _cachedDictionary.AddOrUpdate(cryptlexKey, data, (key, ex)=>data);
             }
             await SaveCombinedDictionary();
