@@ -1195,8 +1195,7 @@ namespace LicenseManager3.Logic
 
                 if (voice.VoiceType != VoiceType.Acapela && File.Exists(targetFile))
                 {
-                    var registered = await TryInstallStep(voice, () => RegisterExistingVoice(voice, targetFile)); 
-                    installed = registered;
+                    installed = await TryInstallStep(voice, () => RegisterExistingVoice(voice, targetFile)); 
                 }
                 else
                 {
@@ -1208,8 +1207,7 @@ namespace LicenseManager3.Logic
 
                     if (!_isDownloadCancelled)
                     {
-                        var registered = await TryInstallStep(voice, () => InstallDownloadedVoice(voice, tmpFile, targetFile));
-                        installed = registered;
+                        installed = await TryInstallStep(voice, () => InstallDownloadedVoice(voice, tmpFile, targetFile));
                     }
                 }
             }
