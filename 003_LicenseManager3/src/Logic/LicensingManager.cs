@@ -1485,9 +1485,9 @@ namespace LicenseManager3.Logic
                 using RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\VoiceSMS\Sivan2");
                 if (regKey != null)  
                 {                  
-                    if (regKey.GetValue(string.Empty) is string installedLocationFactor && !string.IsNullOrEmpty(installedLocationFactor) && Directory.Exists(installedLocationFactor))
+                    if (regKey.GetValue(string.Empty) is string installedLocation && !string.IsNullOrEmpty(installedLocation) && Directory.Exists(installedLocation))
                     {
-                        string packagesFolder = Path.Combine(new DirectoryInfo(installedLocationFactor).Parent.FullName, "packages");
+                        string packagesFolder = Path.Combine(new DirectoryInfo(installedLocation).Parent.FullName, "packages");
                         if (Directory.Exists(packagesFolder))
                         {
                             foreach (string uninstallFile in Directory.GetFiles(packagesFolder,"uninstall*.exe"))
