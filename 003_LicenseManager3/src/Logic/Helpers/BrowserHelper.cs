@@ -31,14 +31,14 @@ namespace LicenseManager3.Logic.Helpers
             var result = false;
             try
             {
-                var chromeCommand = Registry.GetValue(commandRegistryKey, string.Empty, null) as string;
-                if (string.IsNullOrEmpty(chromeCommand))
+                var shellCommand = Registry.GetValue(commandRegistryKey, string.Empty, null) as string;
+                if (string.IsNullOrEmpty(shellCommand))
                 {
                     LogManager.Instance.LogInfo($"{browserName} is not installed", commandRegistryKey);
                 }
                 else
                 {
-                    var match = Regex.Match(chromeCommand.Replace("%1", url), SHELL_COMMAND_PATTERN);
+                    var match = Regex.Match(shellCommand.Replace("%1", url), SHELL_COMMAND_PATTERN);
                     if (match.Success)
                     {
                         Process.Start(match.Groups["fileName"].Value, match.Groups["args"].Value);
@@ -46,7 +46,7 @@ namespace LicenseManager3.Logic.Helpers
                     }
                     else
                     {
-                        LogManager.Instance.LogError($"Unable to parse {browserName} command", chromeCommand);
+                        LogManager.Instance.LogError($"Unable to parse {browserName} command", shellCommand);
                     }
                 }
             }
