@@ -31,8 +31,7 @@ namespace LicenseManager3.Logic.Entities
         {
             var soxSettings = new SoxSettings { Rate = rate, Pitch = pitch };
 
-            var res = ConvertBySox(wav, (inputFile, outputFile) => $"\"{inputFile}\" \"{outputFile}\" pitch {soxSettings.PitchReal} tempo {soxSettings.RateReal} bass {soxSettings.BassReal} treble {soxSettings.TrebleReal}", ".wav");
-            return res;
+            return ConvertBySox(wav, (inputFile, outputFile) => $"\"{inputFile}\" \"{outputFile}\" pitch {soxSettings.PitchReal} tempo {soxSettings.RateReal} bass {soxSettings.BassReal} treble {soxSettings.TrebleReal}", ".wav");
         }
 
         private static MemoryStream ConvertBySox(MemoryStream data, Func<string, string, string> argsCreator, string extension = ".wav")

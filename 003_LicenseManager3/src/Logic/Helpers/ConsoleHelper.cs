@@ -89,8 +89,7 @@ namespace LicenseManager3.Logic.Helpers
             {
                 var error = errorReading.Result;
                 var output = outputReading.Result;
-                var result = $"[{EXIT_CODE_MSG}: {process.ExitCode}]{output}{error}";
-                return result;
+                return $"[{EXIT_CODE_MSG}: {process.ExitCode}]{output}{error}";
             }
 
             try

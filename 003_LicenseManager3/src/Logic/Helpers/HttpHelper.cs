@@ -88,8 +88,7 @@ namespace LicenseManager3.Logic.Helpers
 
         public static async Task<string> GetString(string url)
         {
-            string result = await _http.GetStringAsync(url);
-            return result;
+            return await _http.GetStringAsync(url);
         }
 
         public static async Task<string> GetStringSecured(string url, string bearerToken)
