@@ -141,7 +141,7 @@ namespace LicenseManager3.Logic
 
 		public string GetInstalledEngineVersion()
 		{
-			var engineInfo = GetLocalVersions(LocalInfoPath).Where(it => it.Code == "Engine").FirstOrDefault();
+			var engineInfo = GetLocalVersions(LocalInfoPath).Where(it => it.Code == AppVersion.APP_ENGINE).FirstOrDefault();
 			if(engineInfo != null)
 			{
 				return engineInfo.Version;
@@ -157,10 +157,10 @@ namespace LicenseManager3.Logic
 		/// </summary>
 		public void UpdateArVersion(string newVersion)
 		{
-			var arAppInfo = GetLocalVersions(LocalInfoPath).Where(it => it.Code == "LordaZo").FirstOrDefault();
+			var arAppInfo = GetLocalVersions(LocalInfoPath).Where(it => it.Code == AppVersion.APP_LORDAZO).FirstOrDefault();
 			if(arAppInfo == null)
 			{
-				arAppInfo = new AppVersion() { Code = "LordaZo", Name = "LordaZo", Version = newVersion };
+				arAppInfo = new AppVersion() { Code = AppVersion.APP_LORDAZO, Name = "LordaZo", Version = newVersion };
 			}
 			else
 			{
@@ -308,7 +308,7 @@ namespace LicenseManager3.Logic
 					Log.LogInfo("Update cancelled during download/installation", null);
 					break;
 				}
-				catch(Win32Exception uaEx) when(uaEx.NativeErrorCode == 1223)
+				catch(Win32Exception uaEx) when(uaEx.NativeErrorCode == LicenseManagerUpdater.ERROR_CANCELLED)
 				{
 					Log.LogInfo("Update installer was not started - administrator permission was not granted", updater.AppInfo.Name);
 					OnUpdateFailed(updater.AppInfo, Localizer["Update:ErrorOccured:ElevationCancelled"]);
@@ -420,11 +420,11 @@ namespace LicenseManager3.Logic
 			var result = new List<IAppUpdater>();
 			foreach(var appInfo in versions)
 			{
-				if(appInfo.Code == "LicenseManager")
+				if(appInfo.Code == AppVersion.APP_LICENSE_MANAGER)
 				{
 					result.Add(new LicenseManagerUpdater(appInfo));
 				}
-				else if(appInfo.Code == "LordaZo")
+				else if(appInfo.Code == AppVersion.APP_LORDAZO)
 				{
 					result.Add(new LordaZoUpdater(ArInstaller, appInfo));
 				}
