@@ -119,7 +119,7 @@ public partial class App : Application {
         var localizer = new LicenseManager3.Logic.Localizer();
         localizer.Load("Translation.json");
 
-        bool singleInstanceAcquired =  SingleInstance.Acquire(HasKey(e.Args, "/restart"));
+        bool singleInstanceAcquired =  SingleInstance.Acquire(HasKey(e.Args, SingleInstance.RESTART_SWITCH));
         if (!singleInstanceAcquired) {
             SingleInstance.HandOverToRunning(localizer);
             Current.Shutdown();
@@ -198,8 +198,8 @@ public partial class App : Application {
         catch (Exception e) {
             LogManager.Instance.LogError("Unable to test newtonsoft.json. Restarting", e);
             //restart once: a restarted instance that fails again just closes
-            if (!HasKey(Environment.GetCommandLineArgs(), "/restart"))
-                Process.Start(Environment.ProcessPath, "/restart");
+            if (!HasKey(Environment.GetCommandLineArgs(), SingleInstance.RESTART_SWITCH))
+                Process.Start(Environment.ProcessPath, SingleInstance.RESTART_SWITCH);
             Current.Shutdown();
             return false;
         }

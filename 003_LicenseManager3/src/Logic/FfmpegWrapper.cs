@@ -50,7 +50,7 @@ namespace LicenseManager3.Logic
                     File.WriteAllBytes(source, wav);
 
                     var resultConvertToMp3 =
-                        ConsoleHelper.CallCmd(Path.Combine(ConsoleHelper.RootFolder, "Binaries", "ffmpeg", "ffmpeg.exe"), arguments);
+                        ConsoleHelper.CallCmd(Path.Combine(ConsoleHelper.RootFolder, ConsoleHelper.BINARIES_FOLDER, "ffmpeg", "ffmpeg.exe"), arguments);
                     if (!File.Exists(target))
                     {
                         throw new Exception("Unable to convert to mp3. " + resultConvertToMp3);

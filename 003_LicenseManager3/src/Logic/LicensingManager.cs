@@ -1390,7 +1390,7 @@ namespace LicenseManager3.Logic
             var err = string.Empty;
             Log.LogInfo("TestJustInstalledVoice", voiceNameForSapi);
             string safeVoiceName = voiceNameForSapi?.Replace("\"", string.Empty);
-            int exitCode = ConsoleHelper.CallCmdForExitCode(Path.Combine(ConsoleHelper.RootFolder, "Binaries", "LicenseManager2.VoiceTest.exe"), new[] { $"\"{safeVoiceName}\"" });
+            int exitCode = ConsoleHelper.CallCmdForExitCode(Path.Combine(ConsoleHelper.RootFolder, ConsoleHelper.BINARIES_FOLDER, "LicenseManager2.VoiceTest.exe"), new[] { $"\"{safeVoiceName}\"" });
             if (exitCode == 0)
             {
                 Log.LogInfo("Voice is ok", voiceNameForSapi);

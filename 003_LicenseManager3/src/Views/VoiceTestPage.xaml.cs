@@ -160,7 +160,7 @@ namespace LicenseManager3.Views
 
             PlayerManager.Instance.SaveText(text);
 
-            Process.Start(Environment.ProcessPath, "/restart");
+            Process.Start(Environment.ProcessPath, SingleInstance.RESTART_SWITCH);
 
             Application.Current.Shutdown();
         }
