@@ -48,7 +48,7 @@ public partial class LoginPage : Page
 
     #endregion
 
-    #region Titlebar Drag (T-5)
+    #region Titlebar Drag
 
     private void OnDragWindow(object sender, MouseButtonEventArgs e)
     {
@@ -106,13 +106,13 @@ public partial class LoginPage : Page
     {
         string email = TbEmail.Text;
         string password = PbPassword.Password;
-        // Clear any stale error/renew state on every attempt.
+        // Clear any stale error/renew state on every attempt.
         HideError();
 
         bool doNotTryToActivate = false;
         string clKey = TbCode.Text;
 
-        // Credentials provided without an activation code - validate against the server first.
+        // Credentials provided without an activation code - validate against the server first.
         if (string.IsNullOrWhiteSpace(clKey) && !string.IsNullOrWhiteSpace(email))
         {
             if (string.IsNullOrEmpty(password))
@@ -205,7 +205,7 @@ public partial class LoginPage : Page
         bool isValid = true;
         string lKey = TbCode.Text;
 
-        // Keep the Hebrew trial-key exemption.
+        // Keep the Hebrew trial-key exemption.
         if (lKey == "נסיון" && withTrial == true)
         {
             HideError();
@@ -275,7 +275,7 @@ public partial class LoginPage : Page
     {
         _renewAction = renewAction;
 
-        // Build the banner text with an optional inline "Renew License" link.
+        // Build the banner text with an optional inline "Renew License" link.
         ErrorText.Inlines.Clear();
         ErrorText.Inlines.Add(new Run(message));
         if (renewAction != null)

@@ -12,7 +12,7 @@ using System.Globalization;
 namespace LicenseManager3.Views;
 
 /// <summary>
-/// Translated splash shown while the app checks for updates / activation / voices.
+/// Translated splash shown while the app checks for updates / activation / voices.
 /// It also shows a friendly screen when there is no internet connection at a point that requires it,
 /// instead of closing the app.
 /// </summary>
@@ -73,7 +73,7 @@ public partial class SplashPage : Page
                 return;
             }
 
-            // No saved license - ask the user to sign in or enter an activation code.
+            // No saved license - ask the user to sign in or enter an activation code.
             if (!LicensingManager.Instance.IsActivated)
             {
                 App.Navigator.GoTo(PageKey.Login);
