@@ -60,10 +60,10 @@ namespace LicenseManager3.Views
             if (!success) return;
 
             // reattach downloads that are still running
-            var downloadingEmbedded = false;
+            var isAlreadyDownloading = false;
             foreach (var voice in _voices)
             {
-                downloadingEmbedded |= AppService.ReattachDownload(voice, stateChanged: () =>
+                isAlreadyDownloading |= AppService.ReattachDownload(voice, stateChanged: () =>
                 {
                     _downloadRefreshPending = true;
                     if (voice.State == VoiceState.Installed)
@@ -93,7 +93,7 @@ namespace LicenseManager3.Views
             if (_subscription.Status == SubscriptionStatus.Expired) return;
 
             var isAnythingInstalled = _voices.Any(v => v.State == VoiceState.Installed);
-            if (firstAvailable != null && !isAnythingInstalled && !downloadingEmbedded)
+            if (firstAvailable != null && !isAnythingInstalled && !isAlreadyDownloading)
             {
                 LogManager.Instance.LogInfo("Start downloading process", firstAvailable.SourceVoice.StorageUrl);
                 await StartDownloadAsync(firstAvailable);
