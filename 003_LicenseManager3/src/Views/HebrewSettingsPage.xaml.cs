@@ -138,7 +138,7 @@ public partial class HebrewSettingsPage : Page, IClosable
             }
 
             const double MB = 1024 * 1024;
-            lblDownloadProgress.Text = $"{((double)e.BytesReceived / MB):0.00}MB / {((double)e.TotalBytesToReceive / MB):0.00}MB";
+            lblDownloadProgress.Text = $"{(e.BytesReceived / MB):0.00}MB / {(e.TotalBytesToReceive / MB):0.00}MB";
         });
     }
 
@@ -202,7 +202,7 @@ public partial class HebrewSettingsPage : Page, IClosable
             }
 
             const double MB = 1024 * 1024;
-            lblSuryaDownloadProgress.Text = $"{((double)e.BytesReceived / MB):0.00}MB / {((double)e.TotalBytesToReceive / MB):0.00}MB";
+            lblSuryaDownloadProgress.Text = $"{(e.BytesReceived / MB):0.00}MB / {(e.TotalBytesToReceive / MB):0.00}MB";
         });
     }
 
