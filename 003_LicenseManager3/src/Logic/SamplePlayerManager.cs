@@ -51,7 +51,7 @@ namespace LicenseManager3.Logic
             StartPlay(new WaveFileReader(_currentSampleWav));
         }
 
-        public SapiVoice[] GetLanguageVoices(string voiceCode)
+        public SapiVoice[] GetLanguageVoices(string languageCode)
         {
             var voiceList = new List<SapiVoice>();
             var installedVoices = _sampleSynth.GetInstalledVoices();
@@ -60,7 +60,7 @@ namespace LicenseManager3.Logic
             {
                 var voiceInfo = installed.VoiceInfo;
 
-                if (voiceInfo.Culture.TwoLetterISOLanguageName == voiceCode && voiceInfo.Name.StartsWith("personal_") == false)
+                if (voiceInfo.Culture.TwoLetterISOLanguageName == languageCode && voiceInfo.Name.StartsWith("personal_") == false)
                 {
                     voiceList.Add(new SapiVoice()
                     {
